@@ -30,8 +30,9 @@ namespace DigitalSignConsole
 
                 var stream = File.OpenRead("E:\\DigitalSignature\\local.pfx");
                 var password = "<pfx-password>";
-                var pfxFile = new Org.BouncyCastle.Pkcs.Pkcs12Store(stream, password.ToCharArray());
-                // The store is fully read in the constructor, so the file stream can be released
+                var pfxFile = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                pfxFile.Load(stream, password.ToCharArray());
+                // The store is fully read by Load, so the file stream can be released
                 // before any key is looked up.
                 stream.Dispose();
 
@@ -65,11 +66,11 @@ namespace DigitalSignConsole
                         // 150 by 50 point box on page 1, and the field name must not clash with an
                         // existing field.
                         signature.SetVisibleSignature(new Rectangle(20, 10, 170, 60), 1, "Lornemex-Vendor");
-                        IExternalSignature es = new PrivateKeySignature(privateKey, DigestAlgorithms.SHA256);
+                        IExternalSignature es = new PrivateKeySignature(privateKey, DigestAlgorithms.Sha256);
                         // The chain holds just the signer certificate, with no CRL, OCSP or
                         // timestamp, and an estimated size of 0 lets iText choose the reserved
                         // signature space.
-                        MakeSignature.SignDetached(signature, es, new Org.BouncyCastle.X509.X509Certificate[] { pfxFile.GetCertificate(alias).Certificate }, null, null, null, 0, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(signature, es, new Org.BouncyCastle.X509.X509Certificate[] { pfxFile.GetCertificate(alias).Certificate }, null, null, null, 0, CryptoStandard.Cms);
                         pdfStamp.Close();
                     }
                 }
@@ -101,7 +102,7 @@ namespace DigitalSignConsole
             // Certification with no changes allowed means any later signature or edit breaks the
             // certification, so this must be the only signature on the document.
             appearance.CertificationLevel = iTextSharp.text.pdf.PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED;
-            appearance.SignatureRenderingMode = iTextSharp.text.pdf.PdfSignatureAppearance.RenderingMode.DESCRIPTION;
+            appearance.Render = iTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.Description;
             var privKey = (RSACryptoServiceProvider)cert.PrivateKey;
             CspParameters cspParams = new CspParameters();
             cspParams.KeyContainerName = privKey.CspKeyContainerInfo.KeyContainerName;
@@ -114,9 +115,9 @@ namespace DigitalSignConsole
 
             // The signature is computed by the X509Certificate2 key itself, so the certificate
             // must come with a reachable private key.
-            IExternalSignature pks = new X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
+            IExternalSignature pks = new X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
 
-            MakeSignature.SignDetached(appearance, pks, certChain, null, null, null, 0, CryptoStandard.CADES);
+            MakeSignature.SignDetached(appearance, pks, certChain, null, null, null, 0, CryptoStandard.Cades);
         }
 
         /// <summary>
@@ -144,7 +145,8 @@ namespace DigitalSignConsole
                 return;
             }
 
-            var pfxStore = new Pkcs12Store(fs, pwd);
+            var pfxStore = new Pkcs12StoreBuilder().Build();
+            pfxStore.Load(fs, pwd);
             fs.Close();
             var keyAlias = "";
 
@@ -187,10 +189,10 @@ namespace DigitalSignConsole
                 // iText normalizes the rectangle, so (600,55)-(450,90) becomes the box x 450 to
                 // 600, y 55 to 90, which is 150 by 35 points.
                 signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(600f, 55f, 450f, 90f), 1, null);
-                var signature = new PrivateKeySignature(privateKey, DigestAlgorithms.SHA256);
+                var signature = new PrivateKeySignature(privateKey, DigestAlgorithms.Sha256);
                 // SignDetached closes the stamper and the output stream itself, so the Close calls
                 // after it act on objects that are already finished.
-                MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.CMS); 
+                MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.Cms); 
                 os.Close();
                 originalPdf.Close();
             pdfStamper.Close();

@@ -153,8 +153,8 @@ namespace DigitalSignConsole
                     // Left, Top, Right and Bottom from config are passed to the Rectangle as llx,
                     // lly, urx and ury in that order.
                     signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(left, top, right, bottom), page, null);
-                    var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
-                    MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.CMS);
+                    var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
+                    MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
                     outStream.Close();
                     reader.Close();
                     stamper.Close();

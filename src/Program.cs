@@ -89,10 +89,10 @@ namespace DigitalSignConsole
                     signatureAppearance.Location = "Norlevo Papers";
                     signatureAppearance.SignDate = DateTime.Now;
                     signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(600, 55, 450, 90), page, null);
-                    var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
+                    var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
                     // CADES marks the signature as ETSI.CAdES.detached rather than
                     // adbe.pkcs7.detached.
-                    MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.CADES);
+                    MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.Cades);
                     outStream.Close();
                     pdfReader.Close();
                     stamper.Close();

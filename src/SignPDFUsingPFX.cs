@@ -78,7 +78,8 @@ namespace DigitalSignConsole
                 return;
             }
 
-            var pfxStore = new Pkcs12Store(fs, pwd);
+            var pfxStore = new Pkcs12StoreBuilder().Build();
+            pfxStore.Load(fs, pwd);
             fs.Close();
             var keyAlias = "";
 
@@ -120,8 +121,8 @@ namespace DigitalSignConsole
                 // The box normalizes to x 450 to 600, y 55 to 90, the same on every page.
                 signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(600, 55, 450, 90), page, null);
                 signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(600, 55, 450, 90), page, null);
-                var signature = new PrivateKeySignature(privateKey, DigestAlgorithms.SHA256);
-                MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.CMS);
+                var signature = new PrivateKeySignature(privateKey, DigestAlgorithms.Sha256);
+                MakeSignature.SignDetached(signatureAppearance, signature, chain, null, null, null, 0, CryptoStandard.Cms);
                 outStream.Close();
                 originalPdf.Close();
                 pdfStamper.Close();

@@ -147,7 +147,7 @@ namespace DigitalSignConsole
                     signatureAppearance.SetVisibleSignature(new Rectangle(600, 55, 450, 90), currPage, null);
 
                     // USING X509Certificate2
-                    IExternalSignature iesCert2 = new X509Certificate2Signature(cert, DigestAlgorithms.SHA256);
+                    IExternalSignature iesCert2 = new X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
 
                     //check for smart card pin
                     var cspProv = new RSACryptoServiceProvider();
@@ -191,7 +191,7 @@ namespace DigitalSignConsole
 
                     // With no CRL, OCSP or timestamp client and an estimated size of 0, iText
                     // reserves its default space for the signature container.
-                    iTextSharp.text.pdf.security.MakeSignature.SignDetached(signatureAppearance, iesCert2, chain, null, null, null, 0, CryptoStandard.CMS);
+                    iTextSharp.text.pdf.security.MakeSignature.SignDetached(signatureAppearance, iesCert2, chain, null, null, null, 0, CryptoStandard.Cms);
                     // The stream is closed before the stamper, so the stamper must have written
                     // everything by the time SignDetached returns.
                     st.Close();
