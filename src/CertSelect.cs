@@ -28,7 +28,7 @@ namespace DigitalSignConsole
                 // on its own against a different destination.
                 SignPdf();
 
-                var stream = File.OpenRead("E:\\DigitalSignature\\local.pfx");
+                var stream = File.OpenRead("E:/DigitalSignature/local.pfx");
                 var password = "<pfx-password>";
                 var pfxFile = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
                 pfxFile.Load(stream, password.ToCharArray());
@@ -49,8 +49,8 @@ namespace DigitalSignConsole
                 }
                 AsymmetricKeyParameter privateKey = pfxFile.GetKey(alias).Key;
 
-                string src = "E:\\DigitalSignature\\invoice\\0900000120.pdf";
-                string dest = "E:\\DigitalSignature\\Signinvoice\\123.pdf";
+                string src = "E:/DigitalSignature/invoice/0900000120.pdf";
+                string dest = "E:/DigitalSignature/Signinvoice/123.pdf";
                 PdfReader reader = new PdfReader(src);
                 using (FileStream fs = new FileStream(dest, FileMode.Create, FileAccess.ReadWrite))
                 {
@@ -126,7 +126,7 @@ namespace DigitalSignConsole
         /// </summary>
         static void SignPdf()
         {
-            const string pfxPath = "E:\\DigitalSignature\\local.pfx";
+            const string pfxPath = "E:/DigitalSignature/local.pfx";
             const string pfxPassword = "<pfx-password>";
             if (!File.Exists(pfxPath))
             {
@@ -164,8 +164,8 @@ namespace DigitalSignConsole
             // The cast gives null for keys that are not RSA CRT keys, such as EC keys, and signing
             // then fails.
             var privateKey = pk.Key as RsaPrivateCrtKeyParameters;
-                string inFile = "E:\\DigitalSignature\\invoice\\0900000120.pdf";
-                string outFile = "E:\\DigitalSignature\\Signinvoice\\0900000120sign.pdf";
+                string inFile = "E:/DigitalSignature/invoice/0900000120.pdf";
+                string outFile = "E:/DigitalSignature/Signinvoice/0900000120sign.pdf";
                 if (!File.Exists(inFile))
                 {
                     return;

@@ -144,7 +144,7 @@ namespace DigitalSignConsole
                     var outStream = new FileStream(newFilePath, FileMode.Create);
                     // Append mode is required here; without it, every later pass would invalidate
                     // the signatures added before it.
-                    var stamper = PdfStamper.CreateSignature(reader, outStream, '\0', Path.GetTempFileName(), true);
+                    var stamper = PdfStamper.CreateSignature(reader, outStream, '\0', null, true);
                     var signatureAppearance = stamper.SignatureAppearance;
                     signatureAppearance.Acro6Layers = false;
                     signatureAppearance.Reason = "Digitily Sign Invoice";

@@ -82,7 +82,7 @@ namespace DigitalSignConsole
                     }
                     var pdfReader = new PdfReader(oldFilePath);
                     var outStream = new FileStream(newFilePath, FileMode.Create);
-                    var stamper = PdfStamper.CreateSignature(pdfReader, outStream, '\0', Path.GetTempFileName(), true);
+                    var stamper = PdfStamper.CreateSignature(pdfReader, outStream, '\0', null, true);
                     var signatureAppearance = stamper.SignatureAppearance;
                     signatureAppearance.Acro6Layers = false;
                     signatureAppearance.Reason = "Zenravel Invoice";

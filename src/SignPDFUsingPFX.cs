@@ -112,7 +112,7 @@ namespace DigitalSignConsole
                 var originalPdf = new PdfReader(oldFilePath);
                 var outStream = new FileStream(newFilePath, FileMode.Create);
                 // Append mode keeps the earlier page signatures valid while a new one is added.
-                var pdfStamper = PdfStamper.CreateSignature(originalPdf, outStream, '\0', Path.GetTempFileName(), true);
+                var pdfStamper = PdfStamper.CreateSignature(originalPdf, outStream, '\0', null, true);
                 var signatureAppearance = pdfStamper.SignatureAppearance;
                 signatureAppearance.Acro6Layers = false;
                 signatureAppearance.Reason = "Digitily Sign Invoice";

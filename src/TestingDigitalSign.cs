@@ -133,8 +133,8 @@ namespace DigitalSignConsole
                     FileStream st = new FileStream(newfilepath, FileMode.Create, FileAccess.ReadWrite);
                     // Append mode (true) adds each signature as an incremental update, so
                     // signatures from earlier passes stay intact. The '\0' keeps the source PDF
-                    // version, and the temp file holds the signed output instead of memory.
-                    PdfStamper stamper = PdfStamper.CreateSignature(pdfReader, st, '\0', Path.GetTempFileName(), true);
+                    // version, and with no temp file the signed output is built in memory.
+                    PdfStamper stamper = PdfStamper.CreateSignature(pdfReader, st, '\0', null, true);
 
 
                     PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
