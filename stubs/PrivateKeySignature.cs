@@ -1,7 +1,6 @@
 // Stand-in for iText's PrivateKeySignature, which iTextSharp.LGPLv2.Core does not have: an
-// IExternalSignature that signs with a BouncyCastle private key through SignerUtilities.
+// IExternalSignature that signs with a BouncyCastle RSA private key through SignerUtilities.
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 
 namespace iTextSharp.text.pdf.security
@@ -16,7 +15,7 @@ namespace iTextSharp.text.pdf.security
         {
             this.privateKey = privateKey;
             this.hashAlgorithm = DigestAlgorithms.GetDigest(DigestAlgorithms.GetAllowedDigests(hashAlgorithm));
-            encryptionAlgorithm = privateKey is ECPrivateKeyParameters ? "ECDSA" : "RSA";
+            encryptionAlgorithm = "RSA";
         }
 
         public string GetHashAlgorithm()
