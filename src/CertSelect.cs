@@ -75,8 +75,9 @@ namespace DigitalSignConsole
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
             }
         }
 
@@ -180,6 +181,7 @@ namespace DigitalSignConsole
                 }
                 catch (Exception)
                 {
+                    originalPdf.Close();
                     return;
                 }
 

@@ -43,8 +43,7 @@ namespace DigitalSignConsole
             string[] imagePath = Directory.GetFiles(filePath);
 
             DirectoryInfo d = new DirectoryInfo(filePath);
-            // Each pass overwrites the paths, so only the last file listed in the folder gets
-            // signed.
+            // Each file in the folder is copied, signed on every page and removed in turn.
             foreach (var file in d.GetFiles())
             {
                 string filename = "";
@@ -54,126 +53,126 @@ namespace DigitalSignConsole
                 savedfile = "NewFilePath:" + signFilePath + filename + "$";
                 oldFilePath = getBetween(getFilePath, "OldFilePath:", "$");
                 newFilePath = getBetween(savedfile, "NewFilePath:", "$");
-            }
-            using (MemoryStream ms = new MemoryStream())
-            {
-                // Copying the document into a fresh PDF in memory rewrites its structure before
-                // signing, and the copy then replaces the source file on disk.
-                PdfCopyFields copy = new PdfCopyFields(ms);
-                copy.Writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
-
-                ArrayList bookmarks = new ArrayList();
-                int pageOffset = 0;
-                string filepath = oldFilePath;
-                PdfReader reader = new PdfReader(filepath);
-                copy.AddDocument(reader);
-                pageOffset += reader.NumberOfPages;
-                copy.Close();
-                reader.Close();
-                // Forcing a collection helps release file handles held by the reader before the
-                // same path is overwritten.
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
-                MemoryStreamToFile(ms, oldFilePath);
-            }
-            Console.WriteLine("Reading File Path");
-            Console.WriteLine(oldFilePath + " " + newFilePath);
-            try
-            {
-                X509Certificate2 cert = null;
-
-                var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                // OpenExistingOnly throws if the personal store is missing rather than creating
-                // it.
-                store.Open(OpenFlags.OpenExistingOnly);
-
-                X509Certificate2Collection FindCollection = store.Certificates;
-
-
-                X509Certificate2 c1 = new X509Certificate2();
-
-                for (int i = 0; i < FindCollection.Count; i++)
+                using (MemoryStream ms = new MemoryStream())
                 {
-                    c1 = FindCollection[i];
-                    var ku = c1.Extensions.OfType<X509KeyUsageExtension>().ToList();
-                    // A certificate matches when its simple name equals TokenCertificateName and
-                    // it has the DigitalSignature key usage; when several match, the last one is
-                    // kept, and when none match, cert stays null.
-                    if (c1.GetNameInfo(X509NameType.SimpleName, false).ToString() == CertificateName)
+                    // Copying the document into a fresh PDF in memory rewrites its structure before
+                    // signing, and the copy then replaces the source file on disk.
+                    PdfCopyFields copy = new PdfCopyFields(ms);
+                    copy.Writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
+
+                    ArrayList bookmarks = new ArrayList();
+                    int pageOffset = 0;
+                    string filepath = oldFilePath;
+                    PdfReader reader = new PdfReader(filepath);
+                    copy.AddDocument(reader);
+                    pageOffset += reader.NumberOfPages;
+                    copy.Close();
+                    reader.Close();
+                    // Forcing a collection helps release file handles held by the reader before the
+                    // same path is overwritten.
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                    MemoryStreamToFile(ms, oldFilePath);
+                }
+                Console.WriteLine("Reading File Path");
+                Console.WriteLine(oldFilePath + " " + newFilePath);
+                try
+                {
+                    X509Certificate2 cert = null;
+
+                    var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                    // OpenExistingOnly throws if the personal store is missing rather than creating
+                    // it.
+                    store.Open(OpenFlags.OpenExistingOnly);
+
+                    X509Certificate2Collection FindCollection = store.Certificates;
+
+
+                    X509Certificate2 c1 = new X509Certificate2();
+
+                    for (int i = 0; i < FindCollection.Count; i++)
                     {
-                        for (int j = 0; j < ku.Count; j++)
+                        c1 = FindCollection[i];
+                        var ku = c1.Extensions.OfType<X509KeyUsageExtension>().ToList();
+                        // A certificate matches when its simple name equals TokenCertificateName and
+                        // it has the DigitalSignature key usage; when several match, the last one is
+                        // kept, and when none match, cert stays null.
+                        if (c1.GetNameInfo(X509NameType.SimpleName, false).ToString() == CertificateName)
                         {
-                            if ((ku[j].KeyUsages & X509KeyUsageFlags.DigitalSignature) == X509KeyUsageFlags.DigitalSignature)
+                            for (int j = 0; j < ku.Count; j++)
                             {
-                                cert = c1;
-                                subj = c1.Subject;
+                                if ((ku[j].KeyUsages & X509KeyUsageFlags.DigitalSignature) == X509KeyUsageFlags.DigitalSignature)
+                                {
+                                    cert = c1;
+                                    subj = c1.Subject;
+                                }
                             }
                         }
                     }
-                }
-                store.Close();
+                    store.Close();
 
-                IList<Org.BouncyCastle.X509.X509Certificate> chain = new List<Org.BouncyCastle.X509.X509Certificate>();
-                X509Chain c = new X509Chain();
-                // The chain is taken in end-entity-first order whatever Build returns, so a chain
-                // that does not validate still gets embedded.
-                c.Build(cert);
+                    IList<Org.BouncyCastle.X509.X509Certificate> chain = new List<Org.BouncyCastle.X509.X509Certificate>();
+                    X509Chain c = new X509Chain();
+                    // The chain is taken in end-entity-first order whatever Build returns, so a chain
+                    // that does not validate still gets embedded.
+                    c.Build(cert);
 
-                var cEnumerator = c.ChainElements.GetEnumerator();
-                while (cEnumerator.MoveNext())
-                {
-                    X509ChainElement element = cEnumerator.Current;
-                    chain.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(element.Certificate));
-                }
-
-                var documentReader = new PdfReader(oldFilePath);
-                numberOfPages = documentReader.NumberOfPages;
-                documentReader.Close();
-                Console.WriteLine("Signing file...");
-                // Each page gets its own signature pass: the previous output becomes the new
-                // input, so earlier signatures are kept as incremental revisions.
-                for (int page = 1; page <= numberOfPages; page++)
-                {
-                    if (page != 1)
+                    var cEnumerator = c.ChainElements.GetEnumerator();
+                    while (cEnumerator.MoveNext())
                     {
-                        System.IO.File.Delete(oldFilePath);
-                        System.IO.File.Copy(newFilePath, oldFilePath);
-                        System.IO.File.Delete(newFilePath);
+                        X509ChainElement element = cEnumerator.Current;
+                        chain.Add(Org.BouncyCastle.Security.DotNetUtilities.FromX509Certificate(element.Certificate));
                     }
-                    var reader = new PdfReader(oldFilePath);
-                    var outStream = new FileStream(newFilePath, FileMode.Create);
-                    // Append mode is required here; without it, every later pass would invalidate
-                    // the signatures added before it.
-                    var stamper = PdfStamper.CreateSignature(reader, outStream, '\0', null, true);
-                    var signatureAppearance = stamper.SignatureAppearance;
-                    signatureAppearance.Acro6Layers = false;
-                    signatureAppearance.Reason = "Digitily Sign Invoice";
-                    signatureAppearance.Location = "Testing";
-                    signatureAppearance.SignDate = DateTime.Now;
-                    // Left, Top, Right and Bottom from config are passed to the Rectangle as llx,
-                    // lly, urx and ury in that order.
-                    signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(left, top, right, bottom), page, null);
-                    var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
-                    MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
-                    outStream.Close();
-                    reader.Close();
-                    stamper.Close();
-                }
-                // Only the signed copy in SignFilePath remains once every page has been signed.
-                File.Delete(oldFilePath);
 
-            }
-            catch (Exception signEx)
-            {
-                Console.WriteLine(signEx.Message);
-                // Waits for a key press so the error stays visible on the console.
-                Console.ReadLine();
+                    var documentReader = new PdfReader(oldFilePath);
+                    numberOfPages = documentReader.NumberOfPages;
+                    documentReader.Close();
+                    Console.WriteLine("Signing file...");
+                    // Each page gets its own signature pass: the previous output becomes the new
+                    // input, so earlier signatures are kept as incremental revisions.
+                    for (int page = 1; page <= numberOfPages; page++)
+                    {
+                        if (page != 1)
+                        {
+                            System.IO.File.Delete(oldFilePath);
+                            System.IO.File.Copy(newFilePath, oldFilePath);
+                            System.IO.File.Delete(newFilePath);
+                        }
+                        var reader = new PdfReader(oldFilePath);
+                        var outStream = new FileStream(newFilePath, FileMode.Create);
+                        // Append mode is required here; without it, every later pass would invalidate
+                        // the signatures added before it.
+                        var stamper = PdfStamper.CreateSignature(reader, outStream, '\0', null, true);
+                        var signatureAppearance = stamper.SignatureAppearance;
+                        signatureAppearance.Acro6Layers = false;
+                        signatureAppearance.Reason = "Digitily Sign Invoice";
+                        signatureAppearance.Location = "Testing";
+                        signatureAppearance.SignDate = DateTime.Now;
+                        // Left, Top, Right and Bottom from config are passed to the Rectangle as llx,
+                        // lly, urx and ury in that order.
+                        signatureAppearance.SetVisibleSignature(new iTextSharp.text.Rectangle(left, top, right, bottom), page, null);
+                        var pks = new iTextSharp.text.pdf.security.X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
+                        MakeSignature.SignDetached(signatureAppearance, pks, chain, null, null, null, 0, CryptoStandard.Cms);
+                        outStream.Close();
+                        reader.Close();
+                        stamper.Close();
+                    }
+                    // Only the signed copy in SignFilePath remains once every page has been signed.
+                    File.Delete(oldFilePath);
+
+                }
+                catch (Exception signEx)
+                {
+                    Console.WriteLine(signEx.Message);
+                    // Waits for a key press so the error stays visible on the console.
+                    Console.ReadLine();
+                }
             }
         }
 
         /// <summary>
-        /// Returns the text between the first strStart and the next strEnd after it, or "" when
-        /// either marker is missing; "OldFilePath:C:\a.pdf$" yields "C:\a.pdf".
+        /// Returns the text between the first strStart and the last strEnd, or "" when either
+        /// marker is missing; "OldFilePath:C:\a$b.pdf$" yields "C:\a$b.pdf".
         /// </summary>
         public static string getBetween(string strSource, string strStart, string strEnd)
         {
@@ -182,8 +181,8 @@ namespace DigitalSignConsole
                 int Start, End;
                 Start = strSource.IndexOf(strStart, 0) + strStart.Length;
                 // strSource.Contains(strEnd) can be satisfied by a match that comes before Start,
-                // and End then becomes -1 and Substring throws.
-                End = strSource.IndexOf(strEnd, Start);
+                // and End then lies before Start and Substring throws.
+                End = strSource.LastIndexOf(strEnd);
                 return strSource.Substring(Start, End - Start);
             }
             else

@@ -70,8 +70,7 @@ namespace DigitalSignConsole
                 string[] files = Directory.GetFiles(filePath);
 
                 DirectoryInfo d = new DirectoryInfo(filePath);
-                // Only the paths from the last file enumerated survive the loop, so that is the
-                // one file processed below.
+                // Each file in the folder is copied, signed on every page and removed in turn.
                 foreach (var file in d.GetFiles())
                 {
                     oldfilepath = file.Name;
@@ -80,127 +79,128 @@ namespace DigitalSignConsole
                     // in a backslash.
                     newfilepath = "NewFilePath:" + signFilePath + oldfilepath + "$";
                     // getBetween strips the markers again. For example, "OldFilePath:C:\in\a.pdf$"
-                    // gives "C:\in\a.pdf". A path containing '$' would be cut at that character.
+                    // gives "C:\in\a.pdf".
                     oldfilepath = getBetween(oldpath, "OldFilePath:", "$");
                     newfilepath = getBetween(newfilepath, "NewFilePath:", "$");
-                }
-                // The source is round-tripped through PdfCopyFields and written back over itself
-                // before signing.
-                using (MemoryStream outFile = new MemoryStream())
-                {
-                    PdfCopyFields copy = new PdfCopyFields(outFile);
-                    copy.Writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
-                    ArrayList outs = new ArrayList();
-                    int totalPages = 0;
-                    string targetfile = oldfilepath;
-                    PdfReader reader = new PdfReader(targetfile);
-                    copy.AddDocument(reader);
-                    totalPages += reader.NumberOfPages;
-                    copy.Close();
-                    reader.Close();
-                    // Forcing collection and finalization releases any lingering handles on the
-                    // source, so it can be overwritten next.
-                    GC.Collect();
-                    GC.WaitForPendingFinalizers();
-                    MemoryStreamToFile(outFile, oldfilepath);
-                }
-
-
-                Console.WriteLine("Reading PDF File");
-
-                PdfReader readerfile = new PdfReader(oldfilepath);
-                noofPages = readerfile.NumberOfPages;
-                readerfile.Close();
-                Console.WriteLine("Signing file...");
-
-                // Each pass adds one signature, on page currPage. The previous pass's output
-                // becomes this pass's input, so after page 1 the file signed so far is moved back
-                // over oldfilepath before it is opened again.
-                for (int currPage = 1; currPage <= noofPages; currPage++)
-                {
-                    if (currPage != 1)
+                    // The source is round-tripped through PdfCopyFields and written back over itself
+                    // before signing.
+                    using (MemoryStream outFile = new MemoryStream())
                     {
-                        File.Delete(oldfilepath);
-                        File.Copy(newfilepath, oldfilepath);
-                        File.Delete(newfilepath);
+                        PdfCopyFields copy = new PdfCopyFields(outFile);
+                        copy.Writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
+                        ArrayList outs = new ArrayList();
+                        int totalPages = 0;
+                        string targetfile = oldfilepath;
+                        PdfReader reader = new PdfReader(targetfile);
+                        copy.AddDocument(reader);
+                        totalPages += reader.NumberOfPages;
+                        copy.Close();
+                        reader.Close();
+                        // Forcing collection and finalization releases any lingering handles on the
+                        // source, so it can be overwritten next.
+                        GC.Collect();
+                        GC.WaitForPendingFinalizers();
+                        MemoryStreamToFile(outFile, oldfilepath);
                     }
 
 
-                    //Create the PDF Reader Object by giving the stream of the pdf.
-                    PdfReader pdfReader = new PdfReader(oldfilepath);
+                    Console.WriteLine("Reading PDF File");
 
-                    //Create the STAMPER Object by using the Pdf Reader  created abv
-                    FileStream st = new FileStream(newfilepath, FileMode.Create, FileAccess.ReadWrite);
-                    // Append mode (true) adds each signature as an incremental update, so
-                    // signatures from earlier passes stay intact. The '\0' keeps the source PDF
-                    // version, and with no temp file the signed output is built in memory.
-                    PdfStamper stamper = PdfStamper.CreateSignature(pdfReader, st, '\0', null, true);
+                    PdfReader readerfile = new PdfReader(oldfilepath);
+                    noofPages = readerfile.NumberOfPages;
+                    readerfile.Close();
+                    Console.WriteLine("Signing file...");
 
-
-                    PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
-                    signatureAppearance.Acro6Layers = false;
-                    signatureAppearance.Reason = "Digitily Sign Invoice";
-                    signatureAppearance.Location = "Delhi";
-                    signatureAppearance.SignDate = DateTime.Now;
-                    // Coordinates are in points from the bottom-left of the page. The box spans x
-                    // 450 to 600 and y 55 to 90, whichever corner order is given.
-                    signatureAppearance.SetVisibleSignature(new Rectangle(600, 55, 450, 90), currPage, null);
-
-                    // USING X509Certificate2
-                    IExternalSignature iesCert2 = new X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
-
-                    //check for smart card pin
-                    var cspProv = new RSACryptoServiceProvider();
-                    try
+                    // Each pass adds one signature, on page currPage. The previous pass's output
+                    // becomes this pass's input, so after page 1 the file signed so far is moved back
+                    // over oldfilepath before it is opened again.
+                    for (int currPage = 1; currPage <= noofPages; currPage++)
                     {
-                        // Only hardware-backed RSA keys take this path. A key that is not an
-                        // RSACryptoServiceProvider leaves cspProv null, and the next line throws.
-                        if (cert.HasPrivateKey)
+                        if (currPage != 1)
                         {
-                            cspProv = cert.PrivateKey as RSACryptoServiceProvider;
-                            if (cspProv.CspKeyContainerInfo.HardwareDevice)
-                            {
-                                System.Security.SecureString secureString = new System.Security.SecureString();
-                                string Secstr = "YOUR_TOKEN_PIN";
-                                foreach (char c in Secstr) secureString.AppendChar(c);
-                                CspParameters _cp = new CspParameters(cspProv.CspKeyContainerInfo.ProviderType,
-                                                                      cspProv.CspKeyContainerInfo.ProviderName,
-                                                                      cspProv.CspKeyContainerInfo.KeyContainerName,
-                                                                      new System.Security.AccessControl.CryptoKeySecurity(),
-                                                                      secureString);
-                                cspProv = new RSACryptoServiceProvider(_cp);
-                                // Makes the key produce a throwaway CMS signature before the PDF
-                                // is signed. Any failure here stops the run through the catch
-                                // below.
-                                SignTestMessage(cert);
-                                bool isPINLess = true;
-                            }
+                            File.Delete(oldfilepath);
+                            File.Copy(newfilepath, oldfilepath);
+                            File.Delete(newfilepath);
                         }
 
-                    }
-                    catch (Exception exc)
-                    {
-                        // The original exception type is lost; only its message is kept.
-                        throw new CryptographicException("Bypassing PIN Exception: " + exc.Message);
-                    }
-                    finally
-                    {
-                        // Runs once per page, whether or not the block above succeeded.
-                        cspProv.Clear();
-                    }
 
-                    // With no CRL, OCSP or timestamp client and an estimated size of 0, iText
-                    // reserves its default space for the signature container.
-                    iTextSharp.text.pdf.security.MakeSignature.SignDetached(signatureAppearance, iesCert2, chain, null, null, null, 0, CryptoStandard.Cms);
-                    // The stream is closed before the stamper, so the stamper must have written
-                    // everything by the time SignDetached returns.
-                    st.Close();
-                    pdfReader.Close();
-                    stamper.Close();
+                        //Create the PDF Reader Object by giving the stream of the pdf.
+                        PdfReader pdfReader = new PdfReader(oldfilepath);
+
+                        //Create the STAMPER Object by using the Pdf Reader  created abv
+                        FileStream st = new FileStream(newfilepath, FileMode.Create, FileAccess.ReadWrite);
+                        // Append mode (true) adds each signature as an incremental update, so
+                        // signatures from earlier passes stay intact. The '\0' keeps the source PDF
+                        // version, and with no temp file the signed output is built in memory.
+                        PdfStamper stamper = PdfStamper.CreateSignature(pdfReader, st, '\0', null, true);
+
+
+                        PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
+                        signatureAppearance.Acro6Layers = false;
+                        signatureAppearance.Reason = "Digitily Sign Invoice";
+                        signatureAppearance.Location = "Delhi";
+                        signatureAppearance.SignDate = DateTime.Now;
+                        // Coordinates are in points from the bottom-left of the page. The box spans x
+                        // 450 to 600 and y 55 to 90, whichever corner order is given.
+                        signatureAppearance.SetVisibleSignature(new Rectangle(600, 55, 450, 90), currPage, null);
+
+                        // USING X509Certificate2
+                        IExternalSignature iesCert2 = new X509Certificate2Signature(cert, DigestAlgorithms.Sha256);
+
+                        //check for smart card pin
+                        var cspProv = new RSACryptoServiceProvider();
+                        try
+                        {
+                            // Only hardware-backed RSA keys take this path. A key that is not an
+                            // RSACryptoServiceProvider leaves cspProv null, and the next line throws.
+                            if (cert.HasPrivateKey)
+                            {
+                                cspProv = cert.PrivateKey as RSACryptoServiceProvider;
+                                if (cspProv.CspKeyContainerInfo.HardwareDevice)
+                                {
+                                    System.Security.SecureString secureString = new System.Security.SecureString();
+                                    string Secstr = ConfigurationManager.AppSettings["DscPassword"];
+                                    foreach (char c in Secstr) secureString.AppendChar(c);
+                                    CspParameters _cp = new CspParameters(cspProv.CspKeyContainerInfo.ProviderType,
+                                                                          cspProv.CspKeyContainerInfo.ProviderName,
+                                                                          cspProv.CspKeyContainerInfo.KeyContainerName,
+                                                                          new System.Security.AccessControl.CryptoKeySecurity(),
+                                                                          secureString);
+                                    cspProv = new RSACryptoServiceProvider(_cp);
+                                    // Makes the key produce a throwaway CMS signature before the PDF
+                                    // is signed. Any failure here stops the run through the catch
+                                    // below.
+                                    SignTestMessage(cert);
+                                    bool isPINLess = true;
+                                }
+                            }
+
+                        }
+                        catch (Exception exc)
+                        {
+                            // The original exception type is lost; only its message is kept.
+                            throw new CryptographicException("Bypassing PIN Exception: " + exc.Message);
+                        }
+                        finally
+                        {
+                            // Runs once per page, whether or not the block above succeeded. The
+                            // certificate's own key is not cleared, as the signing below uses it.
+                            if (cspProv != cert.PrivateKey) cspProv.Clear();
+                        }
+
+                        // With no CRL, OCSP or timestamp client and an estimated size of 0, iText
+                        // reserves its default space for the signature container.
+                        iTextSharp.text.pdf.security.MakeSignature.SignDetached(signatureAppearance, iesCert2, chain, null, null, null, 0, CryptoStandard.Cms);
+                        // The stream is closed before the stamper, so the stamper must have written
+                        // everything by the time SignDetached returns.
+                        st.Close();
+                        pdfReader.Close();
+                        stamper.Close();
+                    }
+                    // After the loop, newfilepath holds the copy with every page signed. oldfilepath
+                    // holds the source, or a copy missing only the last signature, and is removed.
+                    File.Delete(oldfilepath);
                 }
-                // After the loop, newfilepath holds the copy with every page signed. oldfilepath
-                // holds the source, or a copy missing only the last signature, and is removed.
-                File.Delete(oldfilepath);
             }
             catch (Exception exc)
             {
@@ -318,6 +318,7 @@ namespace DigitalSignConsole
                     csp.PersistKeyInCsp = true;
                 }
             }
+            my.Close();
             if (csp == null)
             {
                 throw new Exception("No valid cert was found");
@@ -353,18 +354,17 @@ namespace DigitalSignConsole
 
 
         /// <summary>
-        /// Returns the text between the first strStart and the next strEnd after it, or "" if
-        /// either marker is missing. For example, ("[ab]", "[", "]") gives "ab".
+        /// Returns the text between the first strStart and the last strEnd, or "" if either
+        /// marker is missing. For example, ("[ab]", "[", "]") gives "ab".
         /// </summary>
         public static string getBetween(string strSource, string strStart, string strEnd)
         {
             if (strSource.Contains(strStart) && strSource.Contains(strEnd))
             {
                 int Start, End;
-                // Searching for the end from Start means an end marker inside strStart is not
-                // matched.
+                // Taking the last end marker keeps one that appears inside the text itself.
                 Start = strSource.IndexOf(strStart, 0) + strStart.Length;
-                End = strSource.IndexOf(strEnd, Start);
+                End = strSource.LastIndexOf(strEnd);
                 return strSource.Substring(Start, End - Start);
             }
 

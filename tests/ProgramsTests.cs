@@ -17,12 +17,14 @@ namespace DigitalSignConsole.Tests
     {
         const string Invoice = "E:/DigitalSignature/invoice/0900000120.pdf";
         const string Signed = "E:/DigitalSignature/Signinvoice/0900000120.pdf";
+        const string SecondInvoice = "E:/DigitalSignature/invoice/0900000121.pdf";
+        const string SecondSigned = "E:/DigitalSignature/Signinvoice/0900000121.pdf";
         static readonly string Pfx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "local.pfx");
 
         readonly string previousFolder = Directory.GetCurrentDirectory();
         readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
-        // A fresh working folder with the E: layout, the key file and a 3-page invoice.
+        // A fresh working folder with the E: layout, the key file and two 3-page invoices.
         public ProgramsTests()
         {
             Directory.CreateDirectory(Path.Combine(folder, "E:/QRCodeImages"));
@@ -39,6 +41,7 @@ namespace DigitalSignConsole.Tests
                 document.Add(new Paragraph("Invoice page " + page));
             }
             document.Close();
+            File.Copy(Invoice, SecondInvoice);
             File.WriteAllText("E:/QRCodeImages/FilesInfo.txt", "OldFilePath:" + Invoice + "$\nNewFilePath:" + Signed + "$\n");
             AddToStore();
         }
@@ -122,7 +125,11 @@ namespace DigitalSignConsole.Tests
             Run("DigitalWithoutPassword", "");
 
             AssertSigned(Signed, 1, 2, 3);
+            AssertSigned(SecondSigned, 1, 2, 3);
             Assert.False(File.Exists(Invoice));
+            Assert.False(File.Exists(SecondInvoice));
+            // Run again, the folder is empty and there is nothing to sign.
+            Run("DigitalWithoutPassword", "");
         }
 
         [Fact]
@@ -131,7 +138,9 @@ namespace DigitalSignConsole.Tests
             Run("SignPDFUsingPFX", "");
 
             AssertSigned(Signed, 1, 2, 3);
+            AssertSigned(SecondSigned, 1, 2, 3);
             Assert.False(File.Exists(Invoice));
+            Assert.False(File.Exists(SecondInvoice));
         }
 
         [Fact]
@@ -140,7 +149,9 @@ namespace DigitalSignConsole.Tests
             Run("TestingDigitalSign", "1\n");
 
             AssertSigned(Signed, 1, 2, 3);
+            AssertSigned(SecondSigned, 1, 2, 3);
             Assert.False(File.Exists(Invoice));
+            Assert.False(File.Exists(SecondInvoice));
         }
 
         [Fact]
@@ -175,8 +186,9 @@ namespace DigitalSignConsole.Tests
             File.Delete("E:/DigitalSignature/local.pfx");
 
             Run("SignPDFUsingPFX", "");
-            Run("CertSelect", "");
+            string output = Run("CertSelect", "");
 
+            Assert.Contains("local.pfx", output);
             Assert.Empty(Directory.GetFiles("E:/DigitalSignature/Signinvoice"));
             Assert.True(File.Exists(Invoice));
         }
