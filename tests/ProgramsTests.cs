@@ -128,7 +128,7 @@ namespace DigitalSignConsole.Tests
             AssertSigned(SecondSigned, 1, 2, 3);
             Assert.False(File.Exists(Invoice));
             Assert.False(File.Exists(SecondInvoice));
-            // Run again, the folder is empty and there is nothing to sign.
+            // A second run finds the folder empty and has nothing to sign.
             Run("DigitalWithoutPassword", "");
         }
 
