@@ -46,8 +46,7 @@ namespace DigitalSignConsole
 
                     ArrayList bookmarks = new ArrayList();
                     int pageOffset = 0;
-                    string filepath = oldFilePath;
-                    PdfReader reader = new PdfReader(filepath);
+                    PdfReader reader = new PdfReader(oldFilePath);
                     copy.AddDocument(reader);
                     pageOffset += reader.NumberOfPages;
                     copy.Close();

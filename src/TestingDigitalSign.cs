@@ -90,8 +90,7 @@ namespace DigitalSignConsole
                         copy.Writer.ViewerPreferences = PdfWriter.PageModeUseOutlines;
                         ArrayList outs = new ArrayList();
                         int totalPages = 0;
-                        string targetfile = oldfilepath;
-                        PdfReader reader = new PdfReader(targetfile);
+                        PdfReader reader = new PdfReader(oldfilepath);
                         copy.AddDocument(reader);
                         totalPages += reader.NumberOfPages;
                         copy.Close();
