@@ -96,7 +96,7 @@ namespace DigitalSignConsole
                         // A certificate matches when its simple name equals TokenCertificateName and
                         // it has the DigitalSignature key usage; when several match, the last one is
                         // kept, and when none match, cert stays null.
-                        if (c1.GetNameInfo(X509NameType.SimpleName, false).ToString() == CertificateName)
+                        if (c1.GetNameInfo(X509NameType.SimpleName, false) == CertificateName)
                         {
                             for (int j = 0; j < ku.Count; j++)
                             {
@@ -212,7 +212,7 @@ namespace DigitalSignConsole
         {
             try
             {
-                byte[] msg = { 0xa6, 0x64, 0xea, 0xb8, 137, 0x4, 0xc2, 0xac, 0x48, 0x43, 0x41, 0x0e };
+                byte[] msg = { 0xa6, 0x64, 0xea, 0xb8, 0x89, 0x4, 0xc2, 0xac, 0x48, 0x43, 0x41, 0x0e };
                 var p7ContentInfo = new System.Security.Cryptography.Pkcs.ContentInfo(msg);
                 var signedCms = new System.Security.Cryptography.Pkcs.SignedCms(p7ContentInfo);
 
